@@ -81,12 +81,11 @@ namespace ScriptedBackupMountChecker
                 var line = "";
                 while ((line = sr.ReadLine()) != null)
                 {
-                    // Case-sensitive, so "NET USE" lines are skipped.
-                    if (line.Contains("net use"))
+                    // Batch commands ignore case, so "NET USE" counts too.
+                    if (line.Contains("net use", StringComparison.OrdinalIgnoreCase))
                     {
-                        // Only single spaces separate tokens, so tabs or doubled spaces can join a
-                        // drive letter to its neighbour.
-                        var splits = line.Split(" ");
+                        // Any whitespace, tabs included, separates tokens.
+                        var splits = line.Split();
 
                         foreach (var split in splits)
                         {
