@@ -76,6 +76,14 @@ namespace ScriptedBackupMountChecker
         {
             var mountedDrives = new List<string>();
             
+            // A task may run a program that isn't a file here, or no program at all.
+            if (!File.Exists(scriptedBackupPath))
+            {
+                drives = mountedDrives;
+
+                return false;
+            }
+
             using (StreamReader sr = new StreamReader(scriptedBackupPath))
             {
                 var line = "";
@@ -116,7 +124,9 @@ namespace ScriptedBackupMountChecker
                     .FirstOrDefault();
 
             var action = task.Definition.Actions[0] as ExecAction;
-            var path = action.Path;
+            // The scheduler strips quotes and expands environment variables; a first action that
+            // isn't executable leaves no path.
+            var path = action == null ? null : Environment.ExpandEnvironmentVariables(action.Path.Trim('"'));
 
             return new BatFile(task.Name, path);
         }

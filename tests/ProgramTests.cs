@@ -87,6 +87,28 @@ namespace ScriptedBackupMountChecker.Tests
             Assert.Equal("Script is mounting drives:\nZ:, X:, Y:\n", Run());
         }
 
+        [Fact]
+        public void FirstActionThatIsNotExecutableMountsNothing()
+        {
+            WriteTask("Nightly", WriteScript("backup.bat", "net use Z: \\\\server\\data"), firstAction: "<ComHandler><ClassId>{0}</ClassId></ComHandler>");
+
+            Assert.Equal("Scripted backup active with taskname Nightly. Checking for mounts.\n"
+                + "Scripted backup isn't mounting any drives.\n", Run("-verbose"));
+        }
+
+        [Fact]
+        public void ActionPathIsUnquotedAndExpandedAndAMissingFileMountsNothing()
+        {
+            WriteScript("nightly.bat", "net use Z: \\\\server\\data");
+            WriteTask("Backup", "\"%TASKS_DIR%/../nightly.bat\"");
+
+            Assert.Equal("Script is mounting drives:\nZ:\n", Run());
+
+            WriteTask("Backup", "cmd.exe");
+
+            Assert.Equal("Nothing to do here.\n", Run());
+        }
+
         private string WriteScript(string fileName, params string[] lines)
         {
             var path = Path.Combine(root, fileName);
@@ -94,12 +116,12 @@ namespace ScriptedBackupMountChecker.Tests
             return path;
         }
 
-        private void WriteTask(string name, string command, string enabled = "true")
+        private void WriteTask(string name, string command, string enabled = "true", string firstAction = "")
         {
             File.WriteAllText(Path.Combine(root, "tasks", name),
                 $@"<Task xmlns=""http://schemas.microsoft.com/windows/2004/02/mit/task"">
   <Settings><Enabled>{enabled}</Enabled></Settings>
-  <Actions><Exec><Command>{command}</Command></Exec></Actions>
+  <Actions>{firstAction}<Exec><Command>{command}</Command></Exec></Actions>
 </Task>");
         }
 

@@ -59,8 +59,10 @@ namespace Microsoft.Win32.TaskScheduler
         internal TaskDefinition(XElement xml)
         {
             RegistrationInfo = new TaskRegistrationInfo((string)xml.Element(Task.Xmlns + "RegistrationInfo")?.Element(Task.Xmlns + "Description"));
-            Actions = new ActionCollection(xml.Element(Task.Xmlns + "Actions")?.Elements(Task.Xmlns + "Exec")
-                .Select(exec => new ExecAction((string)exec.Element(Task.Xmlns + "Command"))) ?? Enumerable.Empty<Action>());
+            Actions = new ActionCollection(xml.Element(Task.Xmlns + "Actions")?.Elements()
+                .Where(action => action.Name.LocalName is "Exec" or "ComHandler")
+                .Select(action => action.Name.LocalName == "ComHandler" ? new ComHandlerAction()
+                    : (Action)new ExecAction((string)action.Element(Task.Xmlns + "Command"))) ?? Enumerable.Empty<Action>());
         }
 
         public TaskRegistrationInfo RegistrationInfo { get; }
@@ -111,8 +113,14 @@ namespace Microsoft.Win32.TaskScheduler
         public string Path { get; }
     }
 
+    public class ComHandlerAction : Action
+    {
+        public override TaskActionType ActionType => TaskActionType.ComHandler;
+    }
+
     public enum TaskActionType
     {
-        Execute
+        Execute,
+        ComHandler = 5
     }
 }
