@@ -97,9 +97,9 @@ namespace ScriptedBackupMountChecker
 
                         foreach (var split in splits)
                         {
-                            // Keeps two-character tokens holding a colon, such as "Z:"; each
-                            // letter is listed once, in first-seen order.
-                            if (split.Contains(":") && split.Length == 2 && !mountedDrives.Contains(split))
+                            // Keeps a letter and a colon, such as "Z:", and not a "::" comment;
+                            // each letter is listed once, in first-seen order.
+                            if (split.Length == 2 && char.IsLetter(split[0]) && split[1] == ':' && !mountedDrives.Contains(split))
                             {
                                 mountedDrives.Add(split);
                             }

@@ -82,7 +82,7 @@ namespace ScriptedBackupMountChecker.Tests
         public void NetUseDrivesAreListedOnceAndOtherLinesAreIgnored()
         {
             WriteTask("Backup", WriteScript("nightly.bat", "net use Z: \\\\server\\data", "subst W: C:\\data",
-                "net use Z: /delete", "NET USE X: \\\\s\\a", "net use\tY: \\\\s\\b"));
+                "net use Z: /delete", ":: net use", "NET USE X: \\\\s\\a", "net use\tY: \\\\s\\b"));
 
             Assert.Equal("Script is mounting drives:\nZ:, X:, Y:\n", Run());
         }
