@@ -140,7 +140,6 @@ namespace ScriptedBackupMountChecker
                 if (task.Enabled)
                 {
                     var name = task.Name.ToLower();
-                    var description = task.Definition.RegistrationInfo.Description;
 
                     // A name match returns before any action paths are checked.
                     if (name != null && HasBackupLikeText(name))

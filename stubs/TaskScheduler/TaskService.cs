@@ -58,25 +58,13 @@ namespace Microsoft.Win32.TaskScheduler
     {
         internal TaskDefinition(XElement xml)
         {
-            RegistrationInfo = new TaskRegistrationInfo((string)xml.Element(Task.Xmlns + "RegistrationInfo")?.Element(Task.Xmlns + "Description"));
             Actions = new ActionCollection(xml.Element(Task.Xmlns + "Actions")?.Elements()
                 .Where(action => action.Name.LocalName is "Exec" or "ComHandler")
                 .Select(action => action.Name.LocalName == "ComHandler" ? new ComHandlerAction()
                     : (Action)new ExecAction((string)action.Element(Task.Xmlns + "Command"))) ?? Enumerable.Empty<Action>());
         }
 
-        public TaskRegistrationInfo RegistrationInfo { get; }
         public ActionCollection Actions { get; }
-    }
-
-    public sealed class TaskRegistrationInfo
-    {
-        internal TaskRegistrationInfo(string description)
-        {
-            Description = description;
-        }
-
-        public string Description { get; }
     }
 
     public sealed class ActionCollection : IEnumerable<Action>
