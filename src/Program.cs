@@ -152,7 +152,7 @@ namespace ScriptedBackupMountChecker
                     if (task.Definition != null && task.Definition.Actions != null && task.Definition.Actions.ContainsType(typeof(ExecAction)))
                     {
                         // Every executable action is checked, not only the first.
-                        foreach (ExecAction action in task.Definition.Actions.Where(td => td.ActionType == TaskActionType.Execute).Cast<ExecAction>().ToList())
+                        foreach (ExecAction action in task.Definition.Actions.Where(action => action.ActionType == TaskActionType.Execute))
                         {
                             if (HasBackupLikeText(action.Path))
                             {
